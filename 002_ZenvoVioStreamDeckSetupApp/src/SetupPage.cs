@@ -250,7 +250,7 @@ public sealed class SetupPage : ContentPage
             HorizontalOptions = LayoutOptions.Start,
         };
         if (primary)
-            button.SizeChanged += (_, _) => button.Clip = new RoundRectangleGeometry(new CornerRadius(12), new Rect(0, 0, button.Width, button.Height));
+            button.SizeChanged += (_, _) => button.Clip = new Microsoft.Maui.Controls.Shapes.RoundRectangleGeometry(new CornerRadius(12), new Rect(0, 0, button.Width, button.Height));
         VisualStateManager.SetVisualStateGroups(button, new VisualStateGroupList
         {
             new VisualStateGroup
