@@ -1,24 +1,24 @@
 namespace ZenvoVio.StreamDeck.Setup.Tests;
 
-using System.Text;
 using ZenvoVio.StreamDeck.Setup.Core;
 
 public sealed class BundledPluginInstallerTests
 {
-    private const string GoodMetadata = """
-        {"archive":"com.zenvovio.streamdeck.streamDeckPlugin","version":"1.2.3.4",
-         "sha256":"0000000000000000000000000000000000000000000000000000000000000000","size":10,
-         "actionCount":15,"minimumStreamDeckVersion":"6.5","minimumMacOSVersion":"12",
-         "minimumWindowsVersion":"10.0.19041"}
-        """;
+    private static readonly string Package = Path.Combine(AppContext.BaseDirectory, "package");
 
     [Fact]
-    public async Task ReadReleaseAsync_reads_good_metadata()
+    public async Task Shipped_release_reads_and_its_archive_prepares()
     {
-        var release = await BundledPluginInstaller.ReadReleaseAsync(new MemoryStream(Encoding.UTF8.GetBytes(GoodMetadata)));
+        await using var metadata = File.OpenRead(Path.Combine(Package, BundledPluginInstaller.ReleaseFileName));
+        var release = await BundledPluginInstaller.ReadReleaseAsync(metadata);
+        Assert.Equal(BundledPluginInstaller.ArchiveName, release.Archive);
+        Assert.Equal(15, release.ActionCount);
 
-        Assert.Equal(
-            new PluginRelease(BundledPluginInstaller.ArchiveName, "1.2.3.4", new string('0', 64), 10, 15, "6.5", "12", "10.0.19041"),
-            release);
+        var destination = Directory.CreateTempSubdirectory().FullName;
+        await using var archive = File.OpenRead(Path.Combine(Package, release.Archive));
+        var target = await BundledPluginInstaller.PrepareAsync(release, archive, destination);
+
+        Assert.Equal(Path.Combine(destination, BundledPluginInstaller.ArchiveName), target);
+        Assert.Equal(await File.ReadAllBytesAsync(Path.Combine(Package, release.Archive)), await File.ReadAllBytesAsync(target));
     }
 }
