@@ -1,5 +1,6 @@
 namespace ZenvoVio.StreamDeck.Setup.App;
 
+using Microsoft.Maui.Controls.Hosting;
 using Microsoft.Maui.Hosting;
 
 /// <summary>
