@@ -53,14 +53,15 @@ public sealed class SetupHost
     /// </summary>
     public void Run(string command)
     {
-        var buttons = Buttons();
-        var parts = command.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (parts is ["width", var text] && double.TryParse(text, out var width))
+        var typed = command.Trim();
+        var buttons = Page.GetVisualTreeDescendants().OfType<Button>().ToList();
+        var tapped = int.TryParse(typed, out var number) && number >= 1 && number <= buttons.Count
+            ? buttons[number - 1]
+            : buttons.FirstOrDefault(b => string.Equals(b.Text, typed, StringComparison.OrdinalIgnoreCase));
+        if (typed.Split(' ', StringSplitOptions.RemoveEmptyEntries) is ["width", var text] && double.TryParse(text, out var width))
             Step(() => Resize(width));
-        else if (int.TryParse(command, out var number) && number >= 1 && number <= buttons.Count)
-            Step(((IButtonController)buttons[number - 1]).SendClicked);
-        else if (buttons.FirstOrDefault(b => string.Equals(b.Text, command.Trim(), StringComparison.OrdinalIgnoreCase)) is { } button)
-            Step(((IButtonController)button).SendClicked);
+        else if (tapped is IButtonController button)
+            Step(button.SendClicked);
         else
             _output.WriteLine($"Unknown command: {command}. Type a button's number or text, or width N.");
     }
@@ -82,8 +83,6 @@ public sealed class SetupHost
         screen.WriteLine($"Hero: {(Grid.GetRow(preview) == 1 ? "stacked" : "side by side")} at {Page.Width} wide");
         return screen.ToString();
     }
-
-    private List<Button> Buttons() => Page.GetVisualTreeDescendants().OfType<Button>().ToList();
 
     private void Resize(double width)
     {
@@ -161,8 +160,7 @@ public sealed class SetupHost
     {
         private const string AlertKey = "Microsoft.Maui.Controls.DisplayAlert";
 
-        public object? GetService(Type serviceType) =>
-            serviceType == typeof(IKeyedServiceProvider) ? this : services.GetService(serviceType);
+        public object? GetService(Type serviceType) => services.GetService(serviceType);
 
         public object? GetKeyedService(Type serviceType, object? serviceKey) =>
             Equals(serviceKey, AlertKey) ? alert : ((IKeyedServiceProvider)services).GetKeyedService(serviceType, serviceKey);

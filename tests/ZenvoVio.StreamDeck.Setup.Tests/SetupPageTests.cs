@@ -36,8 +36,9 @@ public sealed class SetupPageTests
         host.Run("Install ZenvoVio");
         Assert.Equal(Archive, File.ReadAllBytes(Installed));
         Assert.Contains($"Stream Deck asks to install \"ZenvoVio\" {Release.Version} with 15 actions from {Installed}", _output.ToString());
-        Assert.Contains(Line("[3] Install again / repair"), host.Screen());
-        Assert.Contains("Plugin opened in Stream Deck. Confirm installation there to continue.", host.Screen());
+        var screen = host.Screen();
+        Assert.Contains(Line("[3] Install again / repair"), screen);
+        Assert.Contains("Plugin opened in Stream Deck. Confirm installation there to continue.", screen);
 
         File.Delete(Installed);
         host.Run("Install again / repair");
