@@ -152,7 +152,7 @@ public sealed class SetupPage : ContentPage
         // override.
         await RunAsync(async () =>
         {
-            await using var metadata = await FileSystem.Current.OpenAppPackageFileAsync("streamdeck-plugin-release.json");
+            await using var metadata = await FileSystem.Current.OpenAppPackageFileAsync(BundledPluginInstaller.ReleaseFileName);
             _release = await BundledPluginInstaller.ReadReleaseAsync(metadata);
             _releaseLabel.Text = $"VERSION {_release.Version}  ·  {_release.ActionCount} ACTIONS  ·  KEYS + DIALS";
             _requirementsLabel.Text = $"Install Elgato Stream Deck {_release.MinimumStreamDeckVersion} or later, then open it. Your existing keys and profiles stay in Stream Deck.";
