@@ -281,7 +281,7 @@ public sealed class SetupPage : ContentPage
                 // Delegate equality holds only for the InstallAsync method group passed in the
                 // constructor. Install keeps the success status it set itself, and the
                 // lambda-based buttons get the generic "Opened" message.
-                if (action != (Func<Task>)InstallAsync) SetStatus("Opened. Return here whenever you are ready for the next step.");
+                if (action != InstallAsync) SetStatus("Opened. Return here whenever you are ready for the next step.");
             }, primary ? "Preparing your plugin…" : "Opening…");
         };
         _buttons.Add(button);
